@@ -1,0 +1,70 @@
+using UnityEngine;
+
+namespace Cpp
+{
+    public readonly struct WorkpieceStats
+    {
+        /// <summary>
+        /// BytesPerChunk and the other per-item constants below are not used in OnGUI.
+        /// </summary>
+        private const ulong BytesPerChunk = 32 * 1024;  // 1024 * 1024 / 32
+        private const ulong BytesPerQuad = 8;
+        private const ulong BytesPerVert = 12;
+        private const ulong BytesPerTria = 12;
+
+        public readonly ulong nBytes;
+        public readonly ulong nChunks;
+        public readonly ulong nQuads;
+        public readonly ulong nVerts;
+        public readonly ulong nTrias;
+
+        private static string Mn(in ulong i)
+        {
+            return Utils.Helpers.MemoryNotation(i);
+        }
+
+        public void OnGUI()
+        {
+            using var _1 = new GUILayout.HorizontalScope();
+            using (new GUILayout.VerticalScope())
+            {
+                GUILayout.Label("nBytes:");
+                GUILayout.Label("nChunks:");
+                GUILayout.Label("nQuads:");
+                GUILayout.Label("nVerts:");
+                GUILayout.Label("nTrias:");
+            }
+
+            using (new GUILayout.VerticalScope())
+            {
+                GUILayout.Label($"{Mn(nBytes)}B");
+                GUILayout.Label($"{Mn(nChunks)}");
+                GUILayout.Label($"{Mn(nQuads)}");
+                GUILayout.Label($"{Mn(nVerts)}");
+                GUILayout.Label($"{Mn(nTrias)}");
+            }
+
+            using (new GUILayout.VerticalScope())
+            {
+                GUILayout.Label("");
+                GUILayout.Label("");
+                GUILayout.Label("");
+                // 12 bytes per vertex and per triangle, the same values as BytesPerVert and
+                // BytesPerTria.
+                GUILayout.Label($"{Mn(nVerts * 12)}B");
+                GUILayout.Label($"{Mn(nTrias * 12)}B");
+            }
+
+            using (new GUILayout.VerticalScope())
+            {
+                GUILayout.Label("");
+                GUILayout.Label("");
+                // "-" is shown instead of dividing by zero when no chunks or quads exist.
+                GUILayout.Label($"{(nChunks > 0 ? Mn(nQuads / nChunks) : "-")} per Chunk");
+                // This value is vertices per quad, even though the label says per Chunk.
+                GUILayout.Label($"{(nQuads > 0 ? $"{nVerts / (double)nQuads:F3}" : "-")} per Chunk");
+                GUILayout.Label("");
+            }
+        }
+    }
+}
