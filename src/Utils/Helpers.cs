@@ -6,7 +6,7 @@ namespace Utils
 {
     public static class Helpers
     {
-        public static string MemoryNotation(ulong input)
+        public static string MemoryNotation(this ulong input)
         {
             // The index into this string is the number of thousand steps: 0 gives no unit, 1 gives
             // K, up to 5 for E.
