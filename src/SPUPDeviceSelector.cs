@@ -72,14 +72,19 @@ public class SPUPDeviceSelector : MonoBehaviour
         // label.
         spupGameObject = new GameObject("SerialPortUtilityProObject");
         CreateSerialPort();
-        // The first device scan waits one second after start.
-        StartCoroutine(StartDelayed());
+        // The first device scan waits one second after start, later ones every deviceRefreshIntervalSeconds.
+        deviceRefreshCoroutine = StartCoroutine(StartDelayed());
     }
 
     private IEnumerator StartDelayed()
     {
         yield return new WaitForSeconds(1);
         RefreshDevicesAndDropdown(forceRebuild: true);
+        while (true)
+        {
+            yield return new WaitForSeconds(deviceRefreshIntervalSeconds);
+            RefreshDevicesAndDropdown();
+        }
     }
 
     private void CreateSerialPort()

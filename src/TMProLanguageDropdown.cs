@@ -24,6 +24,9 @@ public class TMProLanguageDropdown : MonoBehaviour
         // it.
         yield return LocalizationSettings.InitializationOperation;
 
+        // A language saved by an earlier run is selected before the dropdown shows the current one.
+        LoadSavedLocale();
+
         // Setup dropdown after localization is ready
         SetupDropdown();
         // Set before the listener is added, so choosing the starting value does not count as a

@@ -50,9 +50,6 @@ public class Workpiece : MonoBehaviour
         _background = new Algo.BackgroundFront();
 
         ReInit();
-        // Starting volume in mm³ from the integer dimensions, e.g. 400 × 100 × 400 = 16,000,000;
-        // the remaining volume is counted from this.
-        _volumeMm3 = dimensionsMm.x * dimensionsMm.y * dimensionsMm.z;
     }
 
     private void OnApplicationQuit()
@@ -76,6 +73,9 @@ public class Workpiece : MonoBehaviour
         // next frame.
         if (millingHead is null || !millingHead.IsReady())
             return _ready;
+        // Starting volume in mm³ from the integer dimensions, e.g. 400 × 100 × 400 = 16,000,000;
+        // the remaining volume is counted from this.
+        _volumeMm3 = dimensionsMm.x * dimensionsMm.y * dimensionsMm.z;
         _ready = _background.Reinit(dimensionsMm, resolutionMm, combineVertices, millingHead.Head);
         return _ready;
     }

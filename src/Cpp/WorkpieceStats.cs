@@ -61,8 +61,7 @@ namespace Cpp
                 GUILayout.Label("");
                 // "-" is shown instead of dividing by zero when no chunks or quads exist.
                 GUILayout.Label($"{(nChunks > 0 ? Mn(nQuads / nChunks) : "-")} per Chunk");
-                // This value is vertices per quad, even though the label says per Chunk.
-                GUILayout.Label($"{(nQuads > 0 ? $"{nVerts / (double)nQuads:F3}" : "-")} per Chunk");
+                GUILayout.Label($"{(nQuads > 0 ? $"{nVerts / (double)nQuads:F3}" : "-")} per Quad");
                 GUILayout.Label("");
             }
         }

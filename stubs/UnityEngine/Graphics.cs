@@ -103,8 +103,9 @@ namespace UnityEngine {
                 n[b] += face;
                 n[c] += face;
             }
+            // Divided by the length, not .normalized: small meshes (millimetre faces) have sums below its 1e-5.
             for (var i = 0; i < n.Length; i++)
-                n[i] = n[i].normalized;
+                n[i] = n[i].magnitude > 0f ? n[i] / n[i].magnitude : Vector3.zero;
             m_Normals = n;
         }
 
@@ -230,11 +231,11 @@ namespace UnityEngine {
 
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData,
             int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
-            EngineHost.CountInstances(instanceData.Length, instanceCount, startInstance);
+            EngineHost.CountInstances(rparams.material, mesh, instanceData, instanceCount, startInstance);
 
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, NativeArray<T> instanceData,
             int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
-            EngineHost.CountInstances(instanceData.Length, instanceCount, startInstance);
+            EngineHost.CountInstances(rparams.material, mesh, instanceData.ToArray(), instanceCount, startInstance);
     }
 
     /// <summary>
@@ -249,6 +250,7 @@ namespace UnityEngine {
 
     public static partial class EngineHost {
         private static readonly List<Mesh> s_drawnMeshes = new();
+        private static readonly List<(Material, Mesh, Matrix4x4)> s_drawnInstances = new();
 
         /// <summary>
         /// Meshes drawn one by one (Graphics.RenderMesh) in the last frame.
@@ -270,21 +272,31 @@ namespace UnityEngine {
         /// </summary>
         public static int InstancedDrawCalls { get; private set; }
 
+        /// <summary>
+        /// The material, mesh and matrix of each instance drawn by Graphics.RenderMeshInstanced in
+        /// the last frame, in call order.
+        /// </summary>
+        public static IReadOnlyList<(Material material, Mesh mesh, Matrix4x4 matrix)> DrawnInstances => s_drawnInstances;
+
         public static int GizmoBoxesDrawn { get; internal set; }
         public static int GizmoLinesDrawn { get; internal set; }
 
         internal static void CountMesh(Mesh mesh) => s_drawnMeshes.Add(mesh);
 
-        internal static void CountInstances(int length, int instanceCount, int startInstance) {
-            var n = instanceCount < 0 ? length - startInstance : instanceCount;
-            if (startInstance < 0 || startInstance + n > length)
+        internal static void CountInstances<T>(Material material, Mesh mesh, T[] data, int instanceCount, int startInstance) {
+            var n = instanceCount < 0 ? data.Length - startInstance : instanceCount;
+            if (startInstance < 0 || startInstance + n > data.Length)
                 throw new ArgumentOutOfRangeException(nameof(instanceCount), "startInstance + instanceCount exceeds the instance data.");
             InstancesDrawn += n;
             InstancedDrawCalls++;
+            if (data is Matrix4x4[] matrices)
+                for (var i = startInstance; i < startInstance + n; i++)
+                    s_drawnInstances.Add((material, mesh, matrices[i]));
         }
 
         static partial void GraphicsBeginFrame() {
             s_drawnMeshes.Clear();
+            s_drawnInstances.Clear();
             InstancesDrawn = 0;
             InstancedDrawCalls = 0;
             GizmoBoxesDrawn = 0;

@@ -1,0 +1,20 @@
+// Stands in for the project's missing statistics overlay (GAPS.md section 4): the component that
+// draws the workpiece's render timings and the native library's counts.
+using UnityEngine;
+
+/// <summary>
+/// Draws the workpiece's update and render timings and its chunk, quad, vertex and triangle counts.
+/// </summary>
+public class WorkpieceStatsOverlay : MonoBehaviour
+{
+    public Workpiece workpiece;
+
+    private void OnGUI()
+    {
+        // A disabled workpiece has no background to ask.
+        if (workpiece == null || !workpiece.isActiveAndEnabled)
+            return;
+        workpiece.GetInfo().OnGUI();
+        workpiece.GetCppInfo().OnGUI();
+    }
+}
