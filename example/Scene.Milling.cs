@@ -51,11 +51,11 @@ namespace Example {
             RouterBitLocator = Child(Spindle, "RouterBitLocator").transform;
             var head = Child(RouterBitLocator, "MillingHead", typeof(DrawHeadCylinders), typeof(MillingHead));
             head.transform.localPosition = new Vector3(0f, -0.05f, 0f);
-            // The primitive is 1 across and 2 high; each bit is centred on the head.
-            var bits = new List<GameObject> {
-                Art(head.transform, PrimitiveType.Cylinder, "RouterBit3x15", Vector3.zero, new Vector3(0.003f, 0.0075f, 0.003f)),
-                Art(head.transform, PrimitiveType.Cylinder, "RouterBit6x20", Vector3.zero, new Vector3(0.006f, 0.01f, 0.006f)),
-            };
+            // The primitive is 1 across and 2 high; each bit is centred on the head. The first two
+            // are the bits milled with; the rest are placeholders that fill the shelf.
+            var bits = new List<GameObject>();
+            foreach (var (d, l) in new[] { (3, 15), (6, 20), (1, 10), (2, 12), (4, 15), (8, 25), (10, 30) })
+                bits.Add(Art(head.transform, PrimitiveType.Cylinder, $"RouterBit{d}x{l}", Vector3.zero, new Vector3(d, l / 2f, d) / 1000f));
             MillingHead = head.GetComponent<MillingHead>();
             MillingHead.inputMesh = bits[1];
             MillingHead.resolutionMm = Workpiece.resolutionMm;
@@ -94,7 +94,7 @@ namespace Example {
             Tools.routerBitHeightSlider = RouterBitHeightSlider;
             for (var i = 0; i < bits.Count; i++) {
                 var index = i;
-                RouterBitButtons.Add(UiButton(panel, "RouterBitButton" + i, new Vector2(-70 + 140 * i, 15), new Vector2(130, 30),
+                RouterBitButtons.Add(UiButton(Shelf.content, "RouterBitButton" + i, new Vector2(80 * i, 0), new Vector2(70, 60),
                     bits[i].name.Substring("RouterBit".Length) + " mm", () => Tools.SwitchToRouterBit(index)));
             }
             ResetWorkpieceButton = UiButton(panel, "ResetWorkpieceButton", new Vector2(-70, -30), new Vector2(130, 30), "Reset",

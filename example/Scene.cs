@@ -222,7 +222,7 @@ namespace Example {
             BuildCameras(canvas);
             BuildSettings(canvas);
 
-            // A shelf of three items a page; its content is empty until items are put in it.
+            // A shelf of three items a page; its content gets the router-bit buttons (BuildMilling).
             var shelf = UiChild(canvas, "ItemShelf", new Vector2(960, 60), new Vector2(420, 70), typeof(Image), typeof(ItemShelfHorizontal));
             Shelf = shelf.GetComponent<ItemShelfHorizontal>();
             var viewport = UiChild(shelf.transform, "Viewport", Vector2.zero, new Vector2(340, 60));
