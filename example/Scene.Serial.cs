@@ -64,12 +64,5 @@ namespace Example {
             LimitSwitches.GroundLimitIndicator = GroundLimitIndicator;
             LimitSwitches.RightLimitIndicator = RightLimitIndicator;
         }
-
-        /// <summary>
-        /// Sets a serialized field, private ones too, as the inspector does.
-        /// </summary>
-        private static void SetField(object target, string field, object value) =>
-            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
     }
 }

@@ -120,6 +120,13 @@ namespace Example {
         }
 
         /// <summary>
+        /// Sets a serialized field, private ones too, as the inspector does.
+        /// </summary>
+        private static void SetField(object target, string field, object value) =>
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+
+        /// <summary>
         /// A placeholder shape under parent, at a local position and scale.
         /// </summary>
         private static GameObject Art(Transform parent, PrimitiveType type, string name, Vector3 position, Vector3 scale) {

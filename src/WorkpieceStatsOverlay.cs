@@ -1,5 +1,3 @@
-// Stands in for the project's missing statistics overlay (GAPS.md section 4): the component that
-// draws the workpiece's render timings and the native library's counts.
 using UnityEngine;
 
 /// <summary>

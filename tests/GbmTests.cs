@@ -6,7 +6,7 @@ using Cpp;
 using UnityEngine;
 using Xunit;
 
-public class GbmTests {
+public class GbmTests : SceneTest {
     private sealed class Head(params int[] r) : IHead {
         public int[] Radii() => r;
         public int Height() => r.Length;
@@ -153,19 +153,13 @@ public class GbmTests {
 
     [Fact]
     public void WorkpieceLogsTheLibraryVersionAtStart() {
-        EngineHost.Reset();
         var cube = new GameObject("Cube");
         cube.AddComponent<MeshFilter>();
         cube.AddComponent<MeshRenderer>();
         new GameObject("Workpiece").AddComponent<Workpiece>().cube = cube;
-        var logs = new List<string>();
-        Application.LogCallback log = (text, _, _) => logs.Add(text);
-        Application.logMessageReceivedThreaded += log;
         EngineHost.RunFrame();
-        Application.logMessageReceivedThreaded -= log;
-        EngineHost.Quit();
         var version = Marshal.PtrToStringAnsi(CApi.GBM_GetVersionInfo());
         Assert.Matches(@"^GBM \d+\.\d+", version);
-        Assert.Contains("GBM DLL Version: " + version, logs);
+        lock (Log) Assert.Contains("GBM DLL Version: " + version, Log);
     }
 }

@@ -2,39 +2,22 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Example;
 using UnityEngine;
 using UnityEngine.UI;
 using Visualization;
 using Xunit;
 
-public class MillingTests {
+public class MillingTests : SceneTest {
     private const int VoxelsPerChunk = 62;
 
     /// <summary>
-    /// The example's scene in play; quits even when the body fails, so the worker thread stops.
+    /// The example's scene in play; Dispose quits it, so the worker thread stops.
     /// </summary>
     private static void Play(Action<Scene> body) {
         var s = Scene.Build();
         EngineHost.StartPlay();
-        try {
-            body(s);
-        } finally {
-            EngineHost.Quit();
-        }
-    }
-
-    /// <summary>
-    /// Runs frames, sleeping a little for the worker thread, until done; false after about 5 s.
-    /// </summary>
-    private static bool Until(Func<bool> done, int frames = 1000) {
-        for (var i = 0; i < frames; i++) {
-            EngineHost.RunFrame();
-            if (done()) return true;
-            Thread.Sleep(5);
-        }
-        return false;
+        body(s);
     }
 
     private static void Near(Vector3 expected, Vector3 actual) =>
@@ -84,7 +67,7 @@ public class MillingTests {
         foreach (var x in new[] { 0, 10 }) {
             var depth = (int)s.HeadAboveWorkpieceMm + 2;
             s.Machine.UpdateTargetAbsoluteMm(new Vector3(x, -depth, 0));
-            Assert.True(Until(() => {
+            Until(() => {
                 var b = s.MillingHead.BottomCtr();
                 for (var k = 0; k < radii.Length; k++)
                 for (var dx = -radii[k]; dx <= radii[k]; dx++)
@@ -94,16 +77,16 @@ public class MillingTests {
                         removed.Add(v);
                 }
                 return b == home + new Vector3Int(x, -depth, 0);
-            }));
+            }, "the head at x " + x);
         }
-        Assert.True(Until(() => s.VolumeText.text.Contains($"Σ {removed.Count:F1} mm³")), s.VolumeText.text);
+        Until(() => s.VolumeText.text.Contains($"Σ {removed.Count:F1} mm³"), "the volume text");
         return removed;
     }
 
     [Fact]
     public void HeadCarvesTheWorkpieceItMovesThrough() => Play(s => {
         s.Particles.Play();
-        Assert.True(Until(() => Boxes(s).Count == 1));
+        Until(() => Boxes(s).Count == 1, "one box");
         Near(new Vector3(0.1f, 0.02f, 0.1f), Boxes(s)[0].box.size);
         Assert.Equal(0, EngineHost.MeshesDrawn);
         Assert.False(s.Particles.isPlaying);
@@ -137,18 +120,18 @@ public class MillingTests {
 
     [Fact]
     public void SwitchingBitsRebuildsTheHeadAndAnUncutWorkpiece() => Play(s => {
-        Assert.True(Until(() => Boxes(s).Count == 1));
+        Until(() => Boxes(s).Count == 1, "one box");
         Assert.Equal(Enumerable.Repeat(3, 20), s.MillingHead.Head.Radii());
         var home = s.MillingHead.BottomCtr();
         Cut(s);
         s.Machine.UpdateTargetAbsoluteMm(Vector3.zero);
-        Assert.True(Until(() => s.MillingHead.BottomCtr() == home));
+        Until(() => s.MillingHead.BottomCtr() == home, "the head at home");
 
         s.Tools.SwitchToRouterBit(0);
         Assert.Equal(Enumerable.Repeat(2, 15), s.MillingHead.Head.Radii());
         Assert.True(s.Tools.routerBitList[0].activeSelf);
         Assert.False(s.Tools.routerBitList[1].activeSelf);
-        Assert.True(Until(() => Boxes(s).Count == 1));
+        Until(() => Boxes(s).Count == 1, "one box");
         Assert.Equal(0, EngineHost.MeshesDrawn);
         Assert.Equal((0d, 0d), s.Workpiece.GetRemovedVolume());
     });
@@ -201,7 +184,7 @@ public class MillingTests {
 
         dialog.transform.Find("CreateWorkpiecePanel/Content/CreateButton").GetComponent<Button>().onClick.Invoke();
         Assert.Equal(new Vector3Int(100, 30, 10), s.Workpiece.dimensionsMm);
-        Assert.True(Until(() => Boxes(s).Count == 1 && s.VolumeText.text.EndsWith($"übrig: {100 * 30 * 10:F1} mm³")), s.VolumeText.text);
+        Until(() => Boxes(s).Count == 1 && s.VolumeText.text.EndsWith($"übrig: {100 * 30 * 10:F1} mm³"), "the new workpiece");
         Near(new Vector3(0.1f, 0.03f, 0.01f), Boxes(s)[0].box.size);
         Assert.Same(s.Tools.workpieceMaterials[1], Boxes(s)[0].material);
         Assert.Empty(GameObject.FindGameObjectsWithTag("SubCanvas"));

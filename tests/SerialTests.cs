@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -13,54 +11,29 @@ using Xunit;
 
 /// <summary>
 /// The example scene's serial link against device stand-ins on pseudo-terminals, each test in its
-/// own SPUP_ROOT.
+/// own SPUP_ROOT; the log keeps warnings only.
 /// </summary>
-public sealed class SerialTests : IDisposable {
+public sealed class SerialTests : SceneTest {
     private static readonly Color Green = new Color32(102, 217, 64, 255), Red = new Color32(229, 53, 42, 255);
-    private readonly string root = Directory.CreateTempSubdirectory("spup-test-").FullName;
-    private readonly string oldRoot = Environment.GetEnvironmentVariable("SPUP_ROOT");
-    private readonly string oldPrefs = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
     private readonly List<Device> devices = new();
-    private readonly List<string> warnings = new();
     private readonly Example.Scene scene;
 
-    public SerialTests() {
-        Environment.SetEnvironmentVariable("SPUP_ROOT", root);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", root);
-        // Listeners never leave this static event, so the scenes of earlier tests would answer too.
-        typeof(SPUPDeviceSelector).GetField(nameof(SPUPDeviceSelector.OnSerialPortCreated),
-            BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
-        scene = Example.Scene.Build();
-        Application.logMessageReceivedThreaded += OnLog;
-    }
+    public SerialTests() => scene = Example.Scene.Build();
 
-    public void Dispose() {
-        Application.logMessageReceivedThreaded -= OnLog;
+    public override void Dispose() {
         EngineHost.Quit();
         foreach (var d in devices) d.Dispose();
-        Environment.SetEnvironmentVariable("SPUP_ROOT", oldRoot);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPrefs);
-        Directory.Delete(root, true);
+        base.Dispose();
     }
 
-    private void OnLog(string text, string stack, LogType type) {
-        if (type == LogType.Warning) lock (warnings) warnings.Add(text);
+    protected override void OnLog(string text, string stack, LogType type) {
+        if (type == LogType.Warning) base.OnLog(text, stack, type);
     }
 
     private Device Plug(string serial = Device.DefaultSerial) {
-        var d = Device.Start(root, serial);
+        var d = Device.Start(Root, serial);
         devices.Add(d);
         return d;
-    }
-
-    /// <summary>Runs frames, with a little wall time for the port threads, until done holds.</summary>
-    private static void Until(Func<bool> done, string what) {
-        var clock = Stopwatch.StartNew();
-        while (!done()) {
-            Assert.True(clock.ElapsedMilliseconds < 4000, "timed out waiting for " + what);
-            EngineHost.RunFrame();
-            Thread.Sleep(2);
-        }
     }
 
     /// <summary>The next non-empty line the program sent the device, running frames meanwhile.</summary>
@@ -115,7 +88,7 @@ public sealed class SerialTests : IDisposable {
         d.Send("#8,1,2");
         Until(() => version == "1.2", "firmware event");
         d.Send("abc");
-        Until(() => { lock (warnings) return warnings.Any(w => w.Contains("'abc'")); }, "warning");
+        Until(() => { lock (Log) return Log.Any(w => w.Contains("'abc'")); }, "warning");
         Assert.Equal(target, scene.Machine.getCurRefCoords());
         Assert.Equal(50f, scene.Machine.GetMillRotationSpeed());
     }

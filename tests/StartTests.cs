@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -10,74 +9,26 @@ using CncDevice;
 using SerialPortUtility;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
 /// The start: the example scene and the example's frame loop, each test in its own SPUP_ROOT and
 /// PlayerPrefs folder.
 /// </summary>
-public sealed class StartTests : IDisposable {
-    private readonly string root = Directory.CreateTempSubdirectory("start-test-").FullName;
-    private readonly string oldRoot = Environment.GetEnvironmentVariable("SPUP_ROOT");
-    private readonly string oldPrefs = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-    private readonly List<string> log = new();
-
-    public StartTests() {
-        Environment.SetEnvironmentVariable("SPUP_ROOT", root);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", root);
-        typeof(SPUPDeviceSelector).GetField(nameof(SPUPDeviceSelector.OnSerialPortCreated),
-            BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
-        Application.logMessageReceivedThreaded += OnLog;
-    }
-
-    public void Dispose() {
-        Application.logMessageReceivedThreaded -= OnLog;
-        EngineHost.Quit();
-        Environment.SetEnvironmentVariable("SPUP_ROOT", oldRoot);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPrefs);
-        Directory.Delete(root, true);
-    }
-
-    private void OnLog(string text, string stack, LogType type) {
-        lock (log) log.Add(text);
-    }
-
+public sealed class StartTests : SceneTest {
     private static object Field(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
 
     private static string Text(TMPro.TMP_Text label) => Regex.Replace(label.text, "<[^>]*>", "");
 
-    /// <summary>Runs frames with a little wall time for the threads, until done holds.</summary>
-    private static void Until(Func<bool> done, string what) {
-        var clock = Stopwatch.StartNew();
-        while (!done()) {
-            Assert.True(clock.ElapsedMilliseconds < 5000, "timed out waiting for " + what);
-            EngineHost.RunFrame();
-            Thread.Sleep(2);
-        }
-    }
-
-    private static void Frames(int n) {
-        for (var i = 0; i < n; i++) EngineHost.RunFrame();
-    }
-
-    private static void Click(Button button) {
-        EngineHost.MoveMouse(button.transform.position);
-        EngineHost.SetMouseButton(true);
-        EngineHost.RunFrame();
-        EngineHost.SetMouseButton(false);
-        EngineHost.RunFrame();
-    }
-
     [Fact]
     public void StartsConnectsAndQuits() {
-        using var device = Device.Start(root);
+        using var device = Device.Start(Root);
         var scene = Example.Scene.Build();
         EngineHost.StartPlay();
         Until(() => device.Received.TryTake(out var line) && line == "#8,1", "the startup command");
         Frames(10);
-        lock (log) Assert.Contains(log, l => l.StartsWith("GBM DLL Version: "));
+        lock (Log) Assert.Contains(Log, l => l.StartsWith("GBM DLL Version: "));
         Assert.Contains(scene.DeviceDropdown.options, o => o.text.Contains(Device.DefaultSerial));
         Assert.Equal(new[] { "English", "German" }, scene.LanguageDropdown.options.Select(o => o.text));
         Assert.Equal(QualitySettings.names, scene.QualityDropdown.options.Select(o => o.text));

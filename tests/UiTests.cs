@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using CncDevice;
 using UnityEngine;
@@ -15,55 +13,23 @@ using static UnityEngine.EngineHost;
 /// <summary>
 /// The example scene's UI driven from the host, each test in its own SPUP_ROOT and PlayerPrefs folder.
 /// </summary>
-public sealed class UiTests : IDisposable {
+public sealed class UiTests : SceneTest {
     private static readonly Vector2 Free = new(960, 600);
-    private readonly string root = Directory.CreateTempSubdirectory("ui-test-").FullName;
-    private readonly string oldRoot = Environment.GetEnvironmentVariable("SPUP_ROOT");
-    private readonly string oldPrefs = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-    private readonly List<string> log = new();
     private Example.Scene s;
 
-    public UiTests() {
-        Environment.SetEnvironmentVariable("SPUP_ROOT", root);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", root);
-        EngineHost.Reset();
-        Application.logMessageReceivedThreaded += OnLog;
-    }
-
-    private void OnLog(string text, string stack, LogType type) {
-        lock (log) log.Add(text);
-    }
-
-    public void Dispose() {
-        Application.logMessageReceivedThreaded -= OnLog;
-        EngineHost.Quit();
+    public override void Dispose() {
+        base.Dispose();
         QualitySettings.SetQualityLevel(1);
-        Environment.SetEnvironmentVariable("SPUP_ROOT", oldRoot);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPrefs);
-        Directory.Delete(root, true);
     }
 
     /// <summary>Builds the scene, set up as an inspector would, and plays two frames.</summary>
     private void Play(Action<Example.Scene> setup = null) {
-        // Earlier scenes' listeners stay on this static event.
-        typeof(SPUPDeviceSelector).GetField(nameof(SPUPDeviceSelector.OnSerialPortCreated),
-            BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+        ClearPortListeners();
         s = Example.Scene.Build();
         setup?.Invoke(s);
         StartPlay();
         Frames(2);
     }
-
-    private static void Frames(int n) {
-        for (var i = 0; i < n; i++) RunFrame();
-    }
-
-    private static void Click(Vector2 at) {
-        Look(at, true, 0, 0);
-        Frames(1);
-    }
-
-    private static void Click(Component c) => Click(c.transform.position);
 
     private static void Press(Key key) {
         foreach (var down in new[] { true, false }) {
@@ -133,7 +99,7 @@ public sealed class UiTests : IDisposable {
 
     [Fact]
     public void LanguageChoiceSwitchesTextsAndHoldsAfterARestart() {
-        using var device = Device.Start(root);
+        using var device = Device.Start(Root);
         Play();
         for (var i = 0; i < 2000 && s.StatusLabel.text != "Connected"; i++, Thread.Sleep(2)) RunFrame();
         s.Reader.ReadCompleteString("#6,1");
@@ -142,7 +108,7 @@ public sealed class UiTests : IDisposable {
         menu.value = 1;
         Assert.Equal(("VORNE", "Verbunden", "Maschine freigegeben", "German"),
             (s.CameraNameLabel.text, s.StatusLabel.text, s.StatusLine.text, shown.text));
-        Assert.Contains("SelectedLocale\tde", File.ReadAllLines(Path.Combine(root, "PlayerPrefs.txt")));
+        Assert.Contains("SelectedLocale\tde", File.ReadAllLines(Path.Combine(Root, "PlayerPrefs.txt")));
         EngineHost.Quit();
         Play();
         Assert.Equal(("de", "VORNE", "German"),
@@ -262,7 +228,7 @@ public sealed class UiTests : IDisposable {
         Click(s.WebsiteButton);
         Is(0, true);
         Assert.Equal("https://example.com/cnc-twin", GUIUtility.systemCopyBuffer);
-        lock (log) Assert.Contains("OpenURL: https://example.com/cnc-twin", log);
+        lock (Log) Assert.Contains("OpenURL: https://example.com/cnc-twin", Log);
         Click(s.SettingsButton); // the opener toggles it
         Is(0, false);
         Click(s.SettingsButton);
@@ -302,6 +268,6 @@ public sealed class UiTests : IDisposable {
             s.TestScript.Item2 = item;
             Frames(3);
         }
-        lock (log) Assert.Equal((0, 3), (log.Count(l => l == "inspector"), log.Count(l => l == "run time")));
+        lock (Log) Assert.Equal((0, 3), (Log.Count(l => l == "inspector"), Log.Count(l => l == "run time")));
     }
 }

@@ -1,4 +1,3 @@
-// Stands in for the project's missing Algo.KdTree (GAPS.md section 4): the solid-chunk boxes.
 using System.Collections.Concurrent;
 using UnityEngine;
 using Utils;

@@ -1,5 +1,3 @@
-// Stands in for the project's missing Algo.RevolvedMesh (GAPS.md section 4): the bit mesh as radii
-// per voxel layer.
 using System;
 using UnityEngine;
 using Utils;
