@@ -171,8 +171,7 @@ namespace UnityEngine.InputSystem {
 
     /// <summary>
     /// The keyboard. Every key is reachable through the indexer; the named properties are the keys
-    /// callers use. Control names in binding paths are as in the engine: "a", "1", "leftArrow",
-    /// "pageUp", "escape", ...
+    /// callers use. Control names in binding paths are as in the engine: "c", "leftArrow", "pageUp".
     /// </summary>
     public class Keyboard : InputDevice {
         private readonly KeyControl[] keys;
@@ -201,10 +200,9 @@ namespace UnityEngine.InputSystem {
         public KeyControl pageUpKey => this[Key.PageUp];
         public KeyControl pageDownKey => this[Key.PageDown];
 
-        /// <summary>"A" -> "a", "Digit1" -> "1", "LeftArrow" -> "leftArrow".</summary>
+        /// <summary>"C" -> "c", "LeftArrow" -> "leftArrow".</summary>
         private static string ControlName(Key key) {
             string name = key.ToString();
-            if (name.StartsWith("Digit", StringComparison.Ordinal)) return name.Substring(5);
             return char.ToLowerInvariant(name[0]) + name.Substring(1);
         }
 
@@ -226,21 +224,9 @@ namespace UnityEngine.InputSystem {
         }
     }
 
-    /// <summary>The keys of the engine's Key enum, in its order.</summary>
+    /// <summary>The keys the project binds or reads.</summary>
     public enum Key {
-        None,
-        Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash,
-        LeftBracket, RightBracket, Minus, Equals,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta,
-        ContextMenu, Escape, LeftArrow, RightArrow, UpArrow, DownArrow,
-        Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock, NumLock, PrintScreen,
-        ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus,
-        NumpadPeriod, NumpadEquals,
-        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        OEM1, OEM2, OEM3, OEM4, OEM5,
+        None, C, R, LeftArrow, RightArrow, UpArrow, DownArrow, PageDown, PageUp,
     }
 
     public enum InputActionType {
