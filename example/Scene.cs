@@ -213,9 +213,8 @@ namespace Example {
             Simulation.machineController = Machine;
             KeyboardInput.machineController = Machine;
 
+            // A root canvas covers the screen; the engine sizes it.
             Canvas = Child(null, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster)).GetComponent<Canvas>();
-            ((RectTransform)Canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
-            ((RectTransform)Canvas.transform).pivot = Vector2.zero;
             EventSystem = Child(null, "EventSystem", typeof(EventSystem)).GetComponent<EventSystem>();
         }
 

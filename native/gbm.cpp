@@ -125,6 +125,13 @@ class Workpiece {
 
     int Id(int kx, int ky, int kz) const { return (kz * _nChunks.y + ky) * _nChunks.x + kx; }
 
+    /// The chunk's first voxel in the workpiece.
+    void Origin(int id, int o[3]) const {
+        o[0] = id % _nChunks.x * N;
+        o[1] = id / _nChunks.x % _nChunks.y * N;
+        o[2] = id / (_nChunks.x * _nChunks.y) * N;
+    }
+
     bool Inside(int kx, int ky, int kz) const {
         return kx >= 0 && ky >= 0 && kz >= 0 && kx < _nChunks.x && ky < _nChunks.y && kz < _nChunks.z;
     }
@@ -146,8 +153,9 @@ class Workpiece {
         c.rows   = std::make_unique<uint64_t[]>(S * S);
         c.state  = State::Held;
         _held++;
-        const int ox = id % _nChunks.x * N, oy = id / _nChunks.x % _nChunks.y * N;
-        const int oz = id / (_nChunks.x * _nChunks.y) * N;
+        int o[3];
+        Origin(id, o);
+        const int ox = o[0], oy = o[1], oz = o[2];
         const int ex = std::min(N, _n.x - ox), ey = std::min(N, _n.y - oy), ez = std::min(N, _n.z - oz);
         const uint64_t own = (~0ull >> (63 - ex)) & ~1ull;   // bits 1..ex
         for (int lz = 0; lz < S; lz++) {
@@ -257,8 +265,8 @@ class Workpiece {
         m.vertices.clear();
         m.triangles.clear();
         m.nQuads = 0;
-        const int o[3] = {id % _nChunks.x * N, id / _nChunks.x % _nChunks.y * N,
-                          id / (_nChunks.x * _nChunks.y) * N};
+        int o[3];
+        Origin(id, o);
         std::unordered_map<int, int> shared;
 
         // Index of a corner given in voxels from the chunk's origin.

@@ -61,12 +61,7 @@ namespace Unity.Collections {
             Buffer.MemoryCopy(src.m_Buffer, dst.m_Buffer, bytes, bytes);
         }
 
-        public T[] ToArray() {
-            var array = new T[m_Length];
-            for (var i = 0; i < m_Length; i++)
-                array[i] = Unsafe.Add(ref Unsafe.AsRef<T>(m_Buffer), i);
-            return array;
-        }
+        public T[] ToArray() => new ReadOnlySpan<T>(m_Buffer, m_Length).ToArray();
 
         /// <summary>
         /// Frees owned memory; a view (Allocator.None) only forgets its pointer.

@@ -263,16 +263,6 @@ namespace UnityEngine {
         public static IReadOnlyList<Mesh> DrawnMeshes => s_drawnMeshes;
 
         /// <summary>
-        /// Instances drawn by Graphics.RenderMeshInstanced in the last frame, over all calls.
-        /// </summary>
-        public static int InstancesDrawn { get; private set; }
-
-        /// <summary>
-        /// Graphics.RenderMeshInstanced calls in the last frame.
-        /// </summary>
-        public static int InstancedDrawCalls { get; private set; }
-
-        /// <summary>
         /// The material, mesh and matrix of each instance drawn by Graphics.RenderMeshInstanced in
         /// the last frame, in call order.
         /// </summary>
@@ -287,8 +277,6 @@ namespace UnityEngine {
             var n = instanceCount < 0 ? data.Length - startInstance : instanceCount;
             if (startInstance < 0 || startInstance + n > data.Length)
                 throw new ArgumentOutOfRangeException(nameof(instanceCount), "startInstance + instanceCount exceeds the instance data.");
-            InstancesDrawn += n;
-            InstancedDrawCalls++;
             if (data is Matrix4x4[] matrices)
                 for (var i = startInstance; i < startInstance + n; i++)
                     s_drawnInstances.Add((material, mesh, matrices[i]));
@@ -297,8 +285,6 @@ namespace UnityEngine {
         static partial void GraphicsBeginFrame() {
             s_drawnMeshes.Clear();
             s_drawnInstances.Clear();
-            InstancesDrawn = 0;
-            InstancedDrawCalls = 0;
             GizmoBoxesDrawn = 0;
             GizmoLinesDrawn = 0;
         }

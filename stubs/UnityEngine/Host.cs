@@ -57,7 +57,7 @@ namespace UnityEngine {
             foreach (var b in live)
                 if (b.Started && IsLive(b)) b.SendMessageNow("LateUpdate");
             foreach (var b in live)
-                if (IsLive(b) || (b.gameObject?.activeInHierarchy ?? false)) b.StepCoroutines();
+                if (b.gameObject.activeInHierarchy) b.StepCoroutines();
             GUIBeginFrame();
             foreach (var b in Behaviours().ToArray())
                 if (b.Started && IsLive(b)) b.SendMessageNow("OnGUI");

@@ -76,11 +76,7 @@ namespace UnityEngine.InputSystem.Controls {
     }
 
     public class KeyControl : ButtonControl {
-        internal KeyControl(string name, Key key) : base(name) {
-            keyCode = key;
-        }
-
-        public Key keyCode { get; }
+        internal KeyControl(string name) : base(name) { }
     }
 
     public class Vector2Control : InputControl<Vector2> {
@@ -182,7 +178,7 @@ namespace UnityEngine.InputSystem {
             keys = new KeyControl[all.Length];
             foreach (Key key in all) {
                 if (key == Key.None) continue;
-                var control = new KeyControl(ControlName(key), key);
+                var control = new KeyControl(ControlName(key));
                 keys[(int)key] = control;
                 byName[control.name.ToLowerInvariant()] = control;
             }
@@ -232,7 +228,6 @@ namespace UnityEngine.InputSystem {
     public enum InputActionType {
         Value,
         Button,
-        PassThrough,
     }
 
     /// <summary>
@@ -338,20 +333,15 @@ namespace UnityEngine.InputSystem {
             }
             if (control is Vector2Control vector) {
                 Vector2 v = vector.ReadValue();
-                if (control == Mouse.current.position) {
-                    // The position never rests at zero: it counts as actuated when it moved.
-                    Vector2 d = Mouse.current.delta.ReadValue();
-                    actuated = d.x != 0f || d.y != 0f;
-                }
                 if (parts.Length == 2) {
                     controlValue = v;
-                    actuated |= v.x != 0f || v.y != 0f;
+                    actuated = v.x != 0f || v.y != 0f;
                     return true;
                 }
                 if (parts.Length == 3 && (parts[2] == "x" || parts[2] == "y")) {
                     float f = parts[2] == "x" ? v.x : v.y;
                     controlValue = f;
-                    actuated |= f != 0f;
+                    actuated = f != 0f;
                     return true;
                 }
             }

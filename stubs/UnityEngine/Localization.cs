@@ -6,8 +6,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.VisualBasic.FileIO;
 using UnityEngine.Events;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
@@ -15,12 +15,6 @@ using UnityEngine.Localization.Tables;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations {
-    public enum AsyncOperationStatus {
-        None,
-        Succeeded,
-        Failed,
-    }
-
     /// <summary>
     /// The handle of a finished operation: the stand-in loads synchronously. Completed runs a
     /// handler at once; a coroutine that yields it goes on in the same frame.
@@ -32,7 +26,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations {
 
         public TObject Result { get; }
         public bool IsDone => true;
-        public AsyncOperationStatus Status => AsyncOperationStatus.Succeeded;
 
         public event Action<AsyncOperationHandle<TObject>> Completed {
             add { value?.Invoke(this); }
@@ -76,7 +69,7 @@ namespace UnityEngine.Localization.Tables {
 namespace UnityEngine.Localization {
     /// <summary>A locale code such as "en" and its culture (null when the code names none).</summary>
     [Serializable]
-    public struct LocaleIdentifier : IEquatable<LocaleIdentifier> {
+    public struct LocaleIdentifier {
         public LocaleIdentifier(string code) {
             Code = code;
         }
@@ -94,11 +87,6 @@ namespace UnityEngine.Localization {
             }
         }
 
-        public bool Equals(LocaleIdentifier other) => Code == other.Code;
-        public override bool Equals(object obj) => obj is LocaleIdentifier other && Equals(other);
-        public override int GetHashCode() => Code?.GetHashCode() ?? 0;
-        public static bool operator ==(LocaleIdentifier a, LocaleIdentifier b) => a.Equals(b);
-        public static bool operator !=(LocaleIdentifier a, LocaleIdentifier b) => !a.Equals(b);
         public override string ToString() => Code;
     }
 
@@ -138,22 +126,6 @@ namespace UnityEngine.Localization {
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference) {
             m_TableReference = tableReference;
             m_TableEntryReference = entryReference;
-        }
-
-        public TableReference TableReference {
-            get => m_TableReference;
-            set {
-                m_TableReference = value;
-                RefreshString();
-            }
-        }
-
-        public TableEntryReference TableEntryReference {
-            get => m_TableEntryReference;
-            set {
-                m_TableEntryReference = value;
-                RefreshString();
-            }
         }
 
         public bool IsEmpty => string.IsNullOrEmpty(m_TableReference.TableCollectionName)
@@ -303,11 +275,13 @@ namespace UnityEngine.Localization.Settings {
                 ?? (availableLocales.Locales.Count > 0 ? availableLocales.Locales[0] : null);
         }
 
+        /// <summary>A table: a header `key,&lt;locale code&gt;,...`, then a row a key; fields in quotes as in CSV.</summary>
         private static void LoadTable(string file) {
-            List<List<string>> rows = ReadCsv(File.ReadAllText(file));
-            if (rows.Count == 0) return;
-            List<string> header = rows[0];
-            for (int c = 1; c < header.Count; c++) {
+            using var parser = new TextFieldParser(file) { HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false };
+            parser.SetDelimiters(",");
+            if (parser.EndOfData) return;
+            string[] header = parser.ReadFields();
+            for (int c = 1; c < header.Length; c++) {
                 header[c] = header[c].Trim();
                 string code = header[c];
                 if (code.Length > 0 && !availableLocales.Locales.Exists(l => l.Identifier.Code == code)) {
@@ -315,12 +289,12 @@ namespace UnityEngine.Localization.Settings {
                 }
             }
             var entries = new Dictionary<string, Dictionary<string, string>>();
-            for (int r = 1; r < rows.Count; r++) {
-                List<string> row = rows[r];
+            while (!parser.EndOfData) {
+                string[] row = parser.ReadFields();
                 string key = row[0].Trim();
                 if (key.Length == 0) continue;
                 var texts = new Dictionary<string, string>();
-                for (int c = 1; c < header.Count && c < row.Count; c++) {
+                for (int c = 1; c < header.Length && c < row.Length; c++) {
                     if (header[c].Length > 0) {
                         texts[header[c]] = row[c];
                     }
@@ -328,49 +302,6 @@ namespace UnityEngine.Localization.Settings {
                 entries[key] = texts;
             }
             tables[Path.GetFileNameWithoutExtension(file)] = entries;
-        }
-
-        /// <summary>Rows of fields; a field in double quotes may hold commas, line breaks and "" for a quote.</summary>
-        private static List<List<string>> ReadCsv(string text) {
-            var rows = new List<List<string>>();
-            var row = new List<string>();
-            var field = new StringBuilder();
-            bool quoted = false;
-            for (int i = 0; i < text.Length; i++) {
-                char ch = text[i];
-                if (quoted) {
-                    if (ch != '"') {
-                        field.Append(ch);
-                    } else if (i + 1 < text.Length && text[i + 1] == '"') {
-                        field.Append('"');
-                        i++;
-                    } else {
-                        quoted = false;
-                    }
-                } else if (ch == '"') {
-                    quoted = true;
-                } else if (ch == ',') {
-                    row.Add(field.ToString());
-                    field.Clear();
-                } else if (ch == '\n' || ch == '\r') {
-                    if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') {
-                        i++;
-                    }
-                    row.Add(field.ToString());
-                    field.Clear();
-                    if (row.Count > 1 || row[0].Length > 0) {
-                        rows.Add(row);
-                    }
-                    row = new List<string>();
-                } else {
-                    field.Append(ch);
-                }
-            }
-            row.Add(field.ToString());
-            if (row.Count > 1 || row[0].Length > 0) {
-                rows.Add(row);
-            }
-            return rows;
         }
     }
 }
