@@ -116,7 +116,7 @@ namespace Example {
         /// </summary>
         private void BuildCreateWorkpiecePrefab(Transform prefabs, List<Material> materials) {
             var dialog = UiChild(prefabs, "CreateWorkpieceCanvas", Vector2.zero, Vector2.zero,
-                typeof(Canvas), typeof(CreateWorkpieceCanvas), typeof(DestroySelf));
+                typeof(Canvas), typeof(GraphicRaycaster), typeof(CreateWorkpieceCanvas), typeof(DestroySelf));
             dialog.tag = "SubCanvas";
             var panel = UiChild(dialog.transform, "CreateWorkpiecePanel", Vector2.zero, new Vector2(360, 260), typeof(Image)).transform;
             Label(panel, "Title", new Vector2(0, 105), new Vector2(340, 30), 20, "New workpiece (mm)");

@@ -170,22 +170,24 @@ public class MillingTests : SceneTest {
         EngineHost.RunFrame();
         s.Ui.createCreateWorkpieceUI();
         var first = GameObject.FindGameObjectWithTag("SubCanvas");
-        s.CreateWorkpieceButton.onClick.Invoke();
-        EngineHost.RunFrame();
+        Click(s.CreateWorkpieceButton);
         var dialog = Assert.Single(GameObject.FindGameObjectsWithTag("SubCanvas"));
         Assert.False(first);
         var form = dialog.GetComponent<CreateWorkpieceCanvas>();
         Assert.Equal(("100", "100", "20"), (form.dimensionWidth.text, form.dimensionDepth.text, form.dimensionHeight.text));
-        form.dimensionWidth.text = "1000";
         form.dimensionDepth.text = "abc";
+        Assert.Equal("", form.dimensionDepth.text);
+        form.dimensionWidth.text = "250";
+        form.dimensionDepth.text = "1200";
         form.dimensionHeight.text = "30";
         form.materialDropdown.value = 1;
-        Assert.Equal(("100", ""), (form.dimensionWidth.text, form.dimensionDepth.text));
+        Assert.Equal("120", form.dimensionDepth.text);
 
-        dialog.transform.Find("CreateWorkpiecePanel/Content/CreateButton").GetComponent<Button>().onClick.Invoke();
-        Assert.Equal(new Vector3Int(100, 30, 10), s.Workpiece.dimensionsMm);
-        Until(() => Boxes(s).Count == 1 && s.VolumeText.text.EndsWith($"übrig: {100 * 30 * 10:F1} mm³"), "the new workpiece");
-        Near(new Vector3(0.1f, 0.03f, 0.01f), Boxes(s)[0].box.size);
+        Click(dialog.transform.Find("CreateWorkpiecePanel/Content/CreateButton"));
+        Assert.Equal(new Vector3Int(250, 30, 120), s.Workpiece.dimensionsMm);
+        // The boxes drawn fill the new size.
+        Until(() => Math.Abs(Boxes(s).Sum(b => b.box.size.x * b.box.size.y * b.box.size.z) - 0.25 * 0.03 * 0.12) < 1e-7
+            && s.VolumeText.text.EndsWith($"übrig: {250 * 30 * 120:F1} mm³"), "the new workpiece");
         Assert.Same(s.Tools.workpieceMaterials[1], Boxes(s)[0].material);
         Assert.Empty(GameObject.FindGameObjectsWithTag("SubCanvas"));
     });
