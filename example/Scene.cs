@@ -236,8 +236,6 @@ namespace Example {
             Shelf.arrowLeftButton = UiButton(shelf.transform, "ArrowLeft", new Vector2(-190, 0), new Vector2(30, 60), "<", null);
             Shelf.arrowRightButton = UiButton(shelf.transform, "ArrowRight", new Vector2(190, 0), new Vector2(30, 60), ">", null);
             Shelf.scrollStep = 80;
-            // At the start the shelf is at its left end.
-            Shelf.arrowLeftButton.gameObject.SetActive(false);
 
             StatusLine = Label(canvas, "MachineStatus", new Vector2(960, 130), new Vector2(600, 30), 20);
             Status = StatusLine.gameObject.AddComponent<LocalizedStatusDisplay>();

@@ -23,13 +23,13 @@ public class CameraEntry
 
 
     /// <summary>
-    /// The camera is found even when inactive, while the orbit lookup only finds an active one and
-    /// may stay null.
+    /// The camera and the orbit are found even when inactive; a camera without an orbit leaves it
+    /// null.
     /// </summary>
     public void init()
     {
         camera = cameraBase.GetComponentInChildren<Camera>(true);
-        cameraOrbit = cameraBase.GetComponentInChildren<CameraOrbit>();
+        cameraOrbit = cameraBase.GetComponentInChildren<CameraOrbit>(true);
     }
 
     public void enableAll()

@@ -50,8 +50,9 @@ public class ItemShelfHorizontal : MonoBehaviour
             Debug.LogWarning("arrowLeftButton is not connected on GameObject: " + gameObject.name);
         }
 
-        // Fewer than four items fit without scrolling, so the right arrow starts hidden; the left
-        // arrow is never hidden here, only on the first scroll.
+        // The shelf starts at its first item, so the left arrow starts hidden; fewer than four items
+        // fit without scrolling, so then the right arrow does too.
+        arrowLeftButton.gameObject.SetActive(false);
         if (itemCount < 4)
         {
             arrowRightButton.gameObject.SetActive(false);

@@ -106,10 +106,12 @@ public class LocalizedStatusDisplay : MonoBehaviour
     {
         if (entry.localizedString != null && !entry.localizedString.IsEmpty)
         {
-            // The text arrives asynchronously. If SetStatus is called twice quickly, whichever
-            // result finishes last sets the label.
+            // The text arrives asynchronously; a result for a status since replaced or cleared is
+            // dropped.
             entry.localizedString.GetLocalizedStringAsync().Completed += op =>
             {
+                if (currentStatusKey != entry.statusKey || currentFormatArgs != formatArgs)
+                    return;
                 string localizedText = op.Result;
 
                 // Apply formatting if the status supports it and arguments are provided

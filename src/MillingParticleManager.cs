@@ -12,8 +12,9 @@ public class MillingParticleManager : MonoBehaviour
         if(millingParticles == null)
         {
             Debug.LogWarning(gameObject.name + " is missing a Particle System. Removing " + gameObject.name + "!");
-            // Destroy takes effect at the end of the frame, so this Update may still run once
-            // without a particle system.
+            // Destroy takes effect at the end of the frame, so Update is stopped first; it would
+            // still run once without a particle system.
+            enabled = false;
             Destroy(gameObject);
         }
     }

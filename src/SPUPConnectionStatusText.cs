@@ -29,8 +29,9 @@ public class SPUPConnectionStatusText : SPUPSerialPortListener
             Debug.LogWarning($"{nameof(SPUPConnectionStatusText)} found neither {nameof(TMP_Text)} nor {nameof(TooltipTrigger)}.", this);
     }
 
-    private void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         if (localizeStringEvent != null)
             localizeStringEvent.OnUpdateString.RemoveListener(OnStringChanged);
     }

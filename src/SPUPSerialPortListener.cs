@@ -23,6 +23,18 @@ public abstract class SPUPSerialPortListener : MonoBehaviour
         SPUPDeviceSelector.OnSerialPortCreated += HandlePortCreated;
     }
 
+    /// <summary>
+    /// Leaves the static event and the port, so neither calls a destroyed listener.
+    /// </summary>
+    protected virtual void OnDestroy()
+    {
+        SPUPDeviceSelector.OnSerialPortCreated -= HandlePortCreated;
+        if (port != null)
+        {
+            port.SystemEventObject.RemoveListener(OnSerialPortEvent);
+        }
+    }
+
     private void HandlePortCreated(SerialPortUtilityPro createdPort)
     {
         if (port != null)

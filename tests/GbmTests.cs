@@ -35,6 +35,14 @@ public class GbmTests : SceneTest {
         var (id, type, mesh) = Assert.Single(batch);
         Assert.Equal((0, UpdateType.New), (id, type));
         Assert.Equal((1ul, (ulong)mesh.vertexCount), (api.Stats().nChunks, api.Stats().nVerts));
+        // Holes a voxel apart, whose faces join into no larger quads: a chunk of more vertices than
+        // 16-bit indices reach.
+        using var holes = new Api(new Vector3Int(62, 62, 62), 0.001f, false, new Head(Enumerable.Range(0, 62).Select(k => 1 - k % 2).ToArray()));
+        for (var i = 0; i < 120; i++)
+            holes.Update(new Vector3Int(1 + i % 11 * 2, 0, 1 + i / 11 * 2), out _)?.Dispose();
+        var big = Assert.Single(Cut(holes, new Vector3Int(21, 0, 21), out _)).mesh;
+        Assert.InRange(big.vertexCount, 65536, int.MaxValue);
+        Assert.Equal(holes.Stats().nTrias * 3, (ulong)big.triangles.Length);
     }
 
     /// <summary>Cuts on a 70x6x8 workpiece (two chunks) against a voxel grid carved by the rule.</summary>

@@ -37,7 +37,7 @@ public abstract class SceneTest : IDisposable {
         lock (Log) Log.Add(text);
     }
 
-    /// <summary>Listeners never leave this static event, so the scenes built before would answer too.</summary>
+    /// <summary>Reset drops objects without OnDestroy, so listeners of a scene left playing would stay on this static event.</summary>
     protected static void ClearPortListeners() =>
         typeof(SPUPDeviceSelector).GetField(nameof(SPUPDeviceSelector.OnSerialPortCreated),
             BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);

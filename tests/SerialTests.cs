@@ -69,6 +69,13 @@ public sealed class SerialTests : SceneTest {
         LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales.Find(l => l.Identifier.Code == "de");
         Assert.Equal("Verbunden", scene.StatusLabel.text);
         Assert.Equal("Verbunden", scene.StatusTooltip.content);
+        // The scene loaded anew: the old scene's destroyed listeners no longer take the new port.
+        EngineHost.Quit();
+        var again = Example.Scene.Build();
+        Until(() => again.StatusLabel.text == "Connected", "connected again");
+        Assert.Equal("#8,1", Next(d));
+        Assert.False(d.Received.TryTake(out _, 50));
+        lock (Log) Assert.DoesNotContain(Log, w => w.Contains(nameof(SPUPConnectionStartupProtocol)));
     }
 
     [Fact]

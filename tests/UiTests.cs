@@ -62,7 +62,8 @@ public sealed class UiTests : SceneTest {
 
     [Fact]
     public void CamerasSwitchByButtonsAndKeysAndResetOrbits() {
-        Play();
+        // The top camera's orbit starts inactive in the scene.
+        Play(s => s.CameraOrbits[1].gameObject.SetActive(false));
         Click(s.CameraButtons[2]);
         Active(2, "TOOL");
         Press(Key.C);

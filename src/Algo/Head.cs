@@ -84,26 +84,26 @@ namespace Algo {
                     return v;
                 }
                 
-                if (box.max.ParaS() <= ParaMax) return false;
-                if (box.min.ParaS() >= ParaMin) return false;
+                if (box.max.ParaS() > ParaMax) return false;
+                if (box.min.ParaS() < ParaMin) return false;
                 
                 var extent2Perp = box.extents.PerpV();
                 var extent3Perp = MirrorAlongPerp0(extent2Perp);
                 var diff        = box.center - Center;
                 // Checks the perpendicular corners of the box against the radius.
                 return (diff + extent2Perp).Perp2() < Perp2 &&
-                       (diff - extent2Perp).Perp2() > Perp2 &&
-                       (diff + extent3Perp).Perp2() > Perp2 &&
-                       (diff - extent3Perp).Perp2() > Perp2;
+                       (diff - extent2Perp).Perp2() < Perp2 &&
+                       (diff + extent3Perp).Perp2() < Perp2 &&
+                       (diff - extent3Perp).Perp2() < Perp2;
             }
 
             public bool Intersection(in Cylinder cylinder, in float MPerVoxel, in Bounds box) {
                 var paraHeight = cylinder.Height * MPerVoxel;
                 var cCylinderExtentPara = paraHeight / 2f;
                 var cCylinderExtentPerp = cylinder.Radius * MPerVoxel;
-                // The nested cylinder is placed downward along HatPara from the outer cylinder's
-                // top.
-                var cCylinderCenter = Center - (ExtentPara + cylinder.Bottom * MPerVoxel + cCylinderExtentPara) * RevolveVectorExtensions.HatPara;
+                // The nested cylinder is placed upward along HatPara from the outer cylinder's
+                // bottom.
+                var cCylinderCenter = BottomCenter + (cylinder.Bottom * MPerVoxel + cCylinderExtentPara) * RevolveVectorExtensions.HatPara;
                 var cCylinder = new CylinderBounds(in cCylinderExtentPara, in cCylinderExtentPerp, in cCylinderCenter);
                 return cCylinder.Intersects(in box);
             }

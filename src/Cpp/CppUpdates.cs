@@ -48,6 +48,8 @@ namespace Cpp {
                 Allocator.None
             );
             
+            // Meshes of more vertices than 16-bit indices reach take 32-bit indices.
+            mesh.indexFormat = _rawUpdate._nVertices > ushort.MaxValue ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
             mesh.SetVertices(vertices);
             // Bounds are recalculated here, so FinalizeMesh only needs to add normals and upload.
             mesh.SetIndices(triangles, UnityEngine.MeshTopology.Triangles, 0, true, 0);

@@ -90,7 +90,9 @@ namespace Utils
         /// </summary>
         public void Delete(in int id)
         {
-            _id2Index.Remove(id, out var targetIndex);
+            // Deleting an unknown id does nothing.
+            if (!_id2Index.Remove(id, out var targetIndex))
+                return;
 
             _size--;
 

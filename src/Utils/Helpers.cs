@@ -18,7 +18,7 @@ namespace Utils
             var f = (float)c;
             // Decimal (1000-based) units. Example: 2,500,000 divides down to c = 2, f = 2.5 with i
             // = 2, giving "2.5M".
-            while (c > 1000)
+            while (c >= 1000)
             {
                 c /= 1000;
                 f /= 1000;

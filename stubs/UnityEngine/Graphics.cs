@@ -23,6 +23,12 @@ namespace UnityEngine {
         public int vertexCount => m_Vertices.Length;
 
         /// <summary>
+        /// 16-bit until set; a 16-bit mesh refuses indices above 65535, which its index buffer
+        /// cannot hold.
+        /// </summary>
+        public Rendering.IndexFormat indexFormat { get; set; }
+
+        /// <summary>
         /// Reads and writes copies; new vertices of another count drop the normals.
         /// </summary>
         public Vector3[] vertices {
@@ -66,6 +72,10 @@ namespace UnityEngine {
             var copy = indices.ToArray();
             for (var i = 0; i < copy.Length; i++)
                 copy[i] += baseVertex;
+            if (indexFormat == Rendering.IndexFormat.UInt16 && Array.Exists(copy, i => i > ushort.MaxValue)) {
+                Debug.LogError("Mesh.SetIndices: indices above 65535 need IndexFormat.UInt32.");
+                return;
+            }
             m_Indices = copy;
             if (calculateBounds) RecalculateBounds();
         }
@@ -125,6 +135,7 @@ namespace UnityEngine {
             copy.m_Normals = m_Normals;
             copy.m_Indices = m_Indices;
             copy.m_Bounds = m_Bounds;
+            copy.indexFormat = indexFormat;
             return copy;
         }
     }
@@ -387,12 +398,9 @@ namespace UnityEngine {
 }
 
 namespace UnityEngine.Rendering {
-    /// <summary>
-    /// Placeholder: the scripts only name this namespace in using lines.
-    /// </summary>
-    public enum ShadowCastingMode {
-        Off = 0,
-        On = 1,
+    public enum IndexFormat {
+        UInt16 = 0,
+        UInt32 = 1,
     }
 }
 
