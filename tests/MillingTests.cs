@@ -156,11 +156,11 @@ public class MillingTests : SceneTest {
         Assert.Equal(new[] { 1, 1, 2, 2, 3, 3, 4, 4, 5, 5 }, s.MillingHead.Head.Radii());
         // The cone's bounds reach 5 mm either way along the axis; the bottom cylinder (radius 1, two
         // layers) sits on the outer bottom.
-        var bounds = ((Algo.Head)s.MillingHead.Head).CBounds;
-        var (c, mm) = (bounds.Center, 0.001f);
+        var head = (Algo.Head)s.MillingHead.Head;
+        var (bounds, bottom, mm) = (head.CBounds, head.Cylinders[0], 0.001f);
+        var c = bounds.Center;
         Assert.True(bounds.Encapsulates(new Bounds(c + new Vector3(0, 3, 0) * mm, Vector3.one * 2 * mm)));
         Assert.False(bounds.Encapsulates(new Bounds(c, new Vector3(2, 20, 2) * mm)));
-        var bottom = ((Algo.Head)s.MillingHead.Head).Cylinders[0];
         Assert.True(bounds.Intersection(bottom, mm, new Bounds(c + new Vector3(0, -4, 0) * mm, Vector3.one * mm / 2)));
         Assert.False(bounds.Intersection(bottom, mm, new Bounds(c + new Vector3(0, -6, 0) * mm, Vector3.one * mm / 2)));
     });
