@@ -36,14 +36,14 @@ namespace Cpp {
             // Allocator.None views the native buffer without copying or taking ownership, so this
             // must run before GBM_DisposeRenderResults frees it.
             NativeArray<UnityEngine.Vector3> vertices = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<UnityEngine.Vector3>(
-                ((IntPtr)_rawUpdate._vertices).ToPointer(), 
+                _rawUpdate._vertices.ToPointer(), 
                 _rawUpdate._nVertices, 
                 Allocator.None
                 );
             // Triangle count is multiplied by 3 because each triangle stores three int indices,
             // e.g. 10 triangles read 30 ints.
             NativeArray<int> triangles = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<int>(
-                ((IntPtr)_rawUpdate._triangles).ToPointer(), 
+                _rawUpdate._triangles.ToPointer(), 
                 _rawUpdate._nTriangles *3, 
                 Allocator.None
             );
