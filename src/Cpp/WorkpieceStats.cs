@@ -5,7 +5,7 @@ namespace Cpp
     public readonly struct WorkpieceStats
     {
         /// <summary>
-        /// BytesPerChunk and the other per-item constants below are not used in OnGUI.
+        /// OnGUI uses BytesPerVert and BytesPerTria; BytesPerChunk and BytesPerQuad are not used.
         /// </summary>
         private const ulong BytesPerChunk = 32 * 1024;  // 1024 * 1024 / 32
         private const ulong BytesPerQuad = 8;
@@ -49,10 +49,8 @@ namespace Cpp
                 GUILayout.Label("");
                 GUILayout.Label("");
                 GUILayout.Label("");
-                // 12 bytes per vertex and per triangle, the same values as BytesPerVert and
-                // BytesPerTria.
-                GUILayout.Label($"{Mn(nVerts * 12)}B");
-                GUILayout.Label($"{Mn(nTrias * 12)}B");
+                GUILayout.Label($"{Mn(nVerts * BytesPerVert)}B");
+                GUILayout.Label($"{Mn(nTrias * BytesPerTria)}B");
             }
 
             using (new GUILayout.VerticalScope())
