@@ -25,7 +25,7 @@ namespace Cpp
 
         public void OnGUI()
         {
-            using var _1 = new GUILayout.HorizontalScope();
+            using var horizontalScope = new GUILayout.HorizontalScope();
             using (new GUILayout.VerticalScope())
             {
                 GUILayout.Label("nBytes:");

@@ -67,7 +67,7 @@ namespace Visualization
 
         public void OnGUI()
         {
-            using var _1 = new GUILayout.HorizontalScope();
+            using var horizontalScope = new GUILayout.HorizontalScope();
             using (new GUILayout.VerticalScope())
             {
                 GUILayout.Label("Process Updates:");
