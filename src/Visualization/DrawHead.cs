@@ -59,7 +59,7 @@ namespace Visualization
             // the prefab's pivot and size are kept.
             var localTrsMat = Matrix4x4.TRS(localTransform.localPosition, localTransform.localRotation,
                 localTransform.localScale);
-            _constMatrices = TransformToMatrices(localTrsMat, head.Cylinders, mmPerVoxel / 1000f);
+            _constMatrices = TransformToMatrices(localTrsMat, head.Cylinders, _mPerVoxel);
             _drawMatrices = new Matrix4x4[_constMatrices.Length];
 
             // Matrices are filled here as well, so the head draws correctly before the transform
@@ -77,25 +77,25 @@ namespace Visualization
             // below is what actually skips redundant rebuilds.
             if (transform.hasChanged)
             {
-                var vector3Int = _head.BottomCtr(transform.position);
-                if (vector3Int != _lastPosition)
-                    UpdateMatrices(vector3Int);
+                var bottomCtr = _head.BottomCtr(transform.position);
+                if (bottomCtr != _lastPosition)
+                    UpdateMatrices(bottomCtr);
             }
 
             Graphics.RenderMeshInstanced(_cylinderRenderParams, _cylinderMesh, 0, _drawMatrices);
         }
 
-        private void UpdateMatrices(in Vector3Int v3I)
+        private void UpdateMatrices(in Vector3Int bottomCtr)
         {
             // Half a voxel is added on x and z only, placing the head at the centre of its voxel
             // column while y stays at the voxel floor.
-            var baseT = Matrix4x4.Translate(new Vector3(v3I.x + 0.5f, v3I.y, v3I.z + 0.5f) * _mPerVoxel);
+            var baseT = Matrix4x4.Translate(new Vector3(bottomCtr.x + 0.5f, bottomCtr.y, bottomCtr.z + 0.5f) * _mPerVoxel);
             for (var j = 0; j < _constMatrices.Length; j++)
             {
                 _drawMatrices[j] = baseT * _constMatrices[j];
             }
 
-            _lastPosition = v3I;
+            _lastPosition = bottomCtr;
         }
 
         private static Matrix4x4[] TransformToMatrices(Matrix4x4 localT, in Head.Cylinder[] cylinders, float mPerVoxel)
