@@ -45,10 +45,8 @@ namespace Utils
         public static Vector3Int IndexToVector(in int iChunk, in Vector3Int nChunks)
         {
             var c = Vector3Int.zero;
-            var c1 = iChunk;
-            c.z = c1 / (nChunks.y * nChunks.x);
-            c1 = iChunk;
-            c1 = c1 % (nChunks.y * nChunks.x);
+            c.z = iChunk / (nChunks.y * nChunks.x);
+            var c1 = iChunk % (nChunks.y * nChunks.x);
             c.y = c1 / nChunks.x;
             c.x = c1 % nChunks.x;
             return c;
