@@ -174,11 +174,8 @@ public class SPUPReader : MonoBehaviour
         bool nullY = args[1] == 1;
         bool nullZ = args[2] == 1;
 
-        bool zero_x = nullX;
         // The same Y/Z swap as for positions, so each flag reaches the matching Unity axis.
-        bool zero_z = nullY;
-        bool zero_y = nullZ;
-        machineController.SetNullPoint(zero_x, zero_y, zero_z);
+        machineController.SetNullPoint(nullX, nullZ, nullY);
     }
 
     private void HandleFirmwareVersionCommand(int[] args)
