@@ -51,12 +51,10 @@ public class ToolsManager : MonoBehaviour {
     }
 
     public void SetRouterBitHeight(float value) {
-        float newRouterBitHeightMm = 0;
         // Ensure the value is within the range of 0.0f to 1.0f
         value = Mathf.Clamp01(value);
-        // Interpolate the newRouterBitHeightMm based on the value
-        newRouterBitHeightMm = Mathf.Lerp(routerBitHeightMin, routerBitHeightMax, value);
-        routerBitHeight = newRouterBitHeightMm;
+        // Interpolate the router bit height in metres based on the value
+        routerBitHeight = Mathf.Lerp(routerBitHeightMin, routerBitHeightMax, value);
         // Only the local y changes, so the locator keeps its x and z offsets.
         routerBitLocator.localPosition = new Vector3(
                 routerBitLocator.localPosition.x,
