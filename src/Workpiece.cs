@@ -97,11 +97,11 @@ public class Workpiece : MonoBehaviour
         if (volumeText == null || _background == null) return;
         var volume = _background.GetRemovedVolume();
         double removedVolumeM3 = volume.Item1;
-        double totalVoumeM3 = volume.Item2;
+        double totalVolumeM3 = volume.Item2;
 
         // The volumes come back in cubic metres; 1 m³ is 1e9 mm³.
         double removedVolumeMm3 = removedVolumeM3 * 1e9; //convert in mm3
-        double totalVolumeMm3 = totalVoumeM3 * 1e9; //convert in mm3
+        double totalVolumeMm3 = totalVolumeM3 * 1e9; //convert in mm3
         volumeText.text = $"Δ {removedVolumeMm3:F1} mm³\nΣ {totalVolumeMm3:F1} mm³\nübrig: {_volumeMm3-totalVolumeMm3:F1} mm³";
     }
 
