@@ -15,13 +15,13 @@ public class MillRotValueLabel : MonoBehaviour
     {
         millRotSpeedText = GetComponent<TMP_Text>();
 
-        StartCoroutine(ExecuteEverySecond());
+        StartCoroutine(ExecuteEveryTenthSecond());
     }
 
     /// <summary>
-    /// Despite its name, this runs ten times per second, for as long as the component is enabled.
+    /// Runs ten times per second, for as long as the component is enabled.
     /// </summary>
-    IEnumerator ExecuteEverySecond()
+    IEnumerator ExecuteEveryTenthSecond()
     {
         while (true) // Loop indefinitely
         {

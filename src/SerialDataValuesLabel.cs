@@ -23,10 +23,10 @@ public class SerialDataValuesLabel : MonoBehaviour
     {
         serialDataText = GetComponent<TMP_Text>();
         rectTransform = GetComponent<RectTransform>();
-        StartCoroutine(ExecuteEverySecond());
+        StartCoroutine(ExecuteEveryTenthSecond());
     }
 
-    IEnumerator ExecuteEverySecond()
+    IEnumerator ExecuteEveryTenthSecond()
     {
         while (true) // Loop indefinitely
         {
